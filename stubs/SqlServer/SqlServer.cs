@@ -45,12 +45,13 @@ namespace Stubs
             {
                 // A message may span packets, the last one marked by bit 0x01 of its status.
                 MemoryStream request = new MemoryStream();
-                for (bool more = true; more; more = (header[1] & 1) == 0 && stream.ReadAtLeast(header, 8) == 8)
+                do
                 {
                     byte[] body = new byte[(header[2] << 8 | header[3]) - 8];
                     stream.ReadExactly(body);
                     request.Write(body);
                 }
+                while ((header[1] & 1) == 0 && stream.ReadAtLeast(header, 8) == 8);
 
                 MemoryStream reply = new MemoryStream();
                 BinaryWriter w = new BinaryWriter(reply);
