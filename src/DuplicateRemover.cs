@@ -5,8 +5,6 @@ using CECommon.Plugins;
 using CECommon.Settings;
 using CECommon.Structures;
 using Microsoft.Data.SqlClient;
-using System.Data.Common;
-using System.Reflection.PortableExecutable;
 
 namespace CEActDuplicateRemoval
 {
