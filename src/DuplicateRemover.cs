@@ -10,11 +10,11 @@ namespace CEActDuplicateRemoval
 {
     public class DuplicateRemover : IActivity, IDisposable
     {
-        private System.IProgress<ProgressMessage> progress;
+        private IProgress<ProgressMessage> progress;
         private int processId;
         private CancellationToken ct;
 
-        public DuplicateRemover(System.IProgress<ProgressMessage> progress, int processId, CancellationToken ct)
+        public DuplicateRemover(IProgress<ProgressMessage> progress, int processId, CancellationToken ct)
         {
             this.progress = progress;
             this.processId = processId;
@@ -37,15 +37,15 @@ namespace CEActDuplicateRemoval
 
             List<KeyValuePair<Guid, string>> lstDupFiles = new List<KeyValuePair<Guid, string>>();
 
-            using (var conn = new Microsoft.Data.SqlClient.SqlConnection(docProcess.ConnectionStringInternal))
+            using (var conn = new SqlConnection(docProcess.ConnectionStringInternal))
             {
                 conn.Open();
 
-                using (Microsoft.Data.SqlClient.SqlCommand cmd = new Microsoft.Data.SqlClient.SqlCommand(sql, conn))
+                using (SqlCommand cmd = new SqlCommand(sql, conn))
                 {
                     cmd.Parameters.AddWithValue("@processId", processId);
 
-                    Microsoft.Data.SqlClient.SqlDataReader dr = cmd.ExecuteReader();
+                    SqlDataReader dr = cmd.ExecuteReader();
 
                     while (dr.Read())
                     {
