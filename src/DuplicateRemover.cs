@@ -54,7 +54,7 @@ namespace CEActDuplicateRemoval
 
                     // An end marker with an empty hash. The last real row differs from it, so the
                     // final hash group is still written in the loop below.
-                    lstDupFiles.Add(new KeyValuePair<Guid, string>(new Guid(), ""));
+                    lstDupFiles.Add(new KeyValuePair<Guid, string>(Guid.Empty, ""));
                     dr.Close();
 
                     if (lstDupFiles.Any())
@@ -119,7 +119,7 @@ namespace CEActDuplicateRemoval
 
                         List<WorkflowDocument> allDocsError = docProcess.AllExportDocumentsError;
                         //removing identified duplicates on the original document collection
-                        foreach (KeyValuePair<Guid, string> file in lstDupFiles.Where(p => p.Key != new Guid()))
+                        foreach (KeyValuePair<Guid, string> file in lstDupFiles.Where(p => p.Key != Guid.Empty))
                         {
                             // Documents in the error collection are only reported and stay in the
                             // process.
