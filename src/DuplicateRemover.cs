@@ -73,7 +73,7 @@ namespace CEActDuplicateRemoval
                                 List<Guid> dupIds = lstDupFiles.Where(p => p.Value.Equals(lastHash)).Select(p => p.Key).ToList();
                                 // Builds one named parameter per ID, such as "@id0,@id1", so the
                                 // IN list stays parameterised.
-                                string fileIds = string.Join(",", dupIds.Select((id, i) => "@id" + i).ToList());
+                                string fileIds = string.Join(",", dupIds.Select((id, i) => "@id" + i));
 
                                 cmd.Parameters.Clear();
                                 cmd.Parameters.AddWithValue("@processId", processId);
